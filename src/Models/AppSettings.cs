@@ -26,6 +26,9 @@ public sealed class AppSettings
 
     public bool ConversationView { get; set; }
 
+    /// <summary>Die eingerichteten E-Mail-Konten.</summary>
+    public List<Account> Accounts { get; set; } = new();
+
     /// <summary>Gesperrte Absender.</summary>
     public List<string> BlockedSenders { get; set; } = new();
 

@@ -1,10 +1,13 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -13,11 +16,128 @@ using Burgbote.Models;
 using Burgbote.Services;
 using Burgbote.ViewModels;
 using Microsoft.Win32;
+using MimeKit;
 
 namespace Burgbote.Views;
 
 public partial class MainWindow : Window
 {
+    public MainWindow()
+    {
+        InitializeComponent();
+        MessageListBox.ItemTemplate = new FuncDataTemplate<EmailListItem>((_, _) => BuildMessageRow());
+        AttachmentList.ItemsPanel = new FuncTemplate<Panel?>(CreateAttachmentsPanel);
+        AttachmentList.ItemTemplate = new FuncDataTemplate<MimePart>((_, _) => CreateAttachmentButton());
+        // Beim Öffnen einmal abrufen; Rückfragen (Zertifikate) erscheinen über diesem Fenster.
+        Opened += (_, _) =>
+        {
+            Vm.Ask = (title, text, buttons) => Dialogs.ChoiceAsync(this, title, text, buttons);
+            Vm.FetchCommand.Execute(null);
+        };
+    }
+
+    private MainViewModel Vm => (MainViewModel)DataContext!;
+
+    /// <summary>Schreibfenster öffnen; Rückfragen beim Senden erscheinen über ihm.</summary>
+    private void OpenCompose(ComposeViewModel vm)
+    {
+        var window = new ComposeWindow { DataContext = vm };
+        vm.Ask = (title, text, buttons) => Dialogs.ChoiceAsync(window, title, text, buttons);
+        window.Show(this);
+    }
+
+    /// <summary>Neue Nachricht, Antworten, Allen antworten, Weiterleiten – die Art steht im Tag.</summary>
+    private void OnCompose(object? sender, RoutedEventArgs e)
+    {
+        var mode = Enum.Parse<ComposeMode>((string)((Control)sender!).Tag!);
+        if (mode != ComposeMode.New && Vm.Original == null) return;
+        OpenCompose(new ComposeViewModel(Vm.Mail, Vm.Contacts, mode, mode == ComposeMode.New ? null : Vm.Original));
+    }
+
+    /// <summary>Die gespeicherten Entwürfe als Menü; ein gewählter öffnet sich im Schreibfenster.</summary>
+    private void OnDrafts(object? sender, RoutedEventArgs e)
+    {
+        var menu = new ContextMenu();
+        foreach (var draft in DraftStore.LoadAll())
+        {
+            var item = new MenuItem
+            {
+                Header = $"{(draft.Subject.Length > 0 ? draft.Subject : "(kein Betreff)")} – {draft.To} ({draft.SavedAt:dd.MM.yyyy HH:mm})"
+            };
+            item.Click += (_, _) => OpenCompose(new ComposeViewModel(Vm.Mail, Vm.Contacts, draft));
+            menu.Items.Add(item);
+        }
+        if (menu.Items.Count == 0)
+        {
+            Vm.Status = "Keine Entwürfe vorhanden.";
+            return;
+        }
+        menu.Open((Control)sender!);
+    }
+
+    private void OnContacts(object? sender, RoutedEventArgs e)
+    {
+        var vm = new ContactsViewModel(Vm.Contacts);
+        vm.MailTo += c => OpenCompose(new ComposeViewModel(Vm.Mail, Vm.Contacts, to: c.AddressText));
+        new ContactsWindow { DataContext = vm }.Show(this);
+    }
+
+    private void OnAccounts(object? sender, RoutedEventArgs e) =>
+        new AccountsWindow { DataContext = new AccountsViewModel() }.Show(this);
+
+    /// <summary>Anhang in eine temporäre Datei schreiben und mit dem Standardprogramm öffnen.</summary>
+    private void OnOpenAttachment(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is not MimePart part) return;
+        try
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "burgbote", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, Path.GetFileName(part.FileName ?? "Anhang"));
+            MainViewModel.SaveAttachment(part, path);
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Anhang öffnen", ex);
+            Vm.Status = "Der Anhang konnte nicht geöffnet werden: " + ex.Message;
+        }
+    }
+
+    private async void OnSaveAttachment(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is not MimePart part) return;
+        try
+        {
+            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+                { Title = "Anhang speichern", SuggestedFileName = part.FileName });
+            if (file?.TryGetLocalPath() is not { } path) return;
+            MainViewModel.SaveAttachment(part, path);
+            Vm.Status = "Gespeichert: " + path;
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Anhang speichern", ex);
+            Vm.Status = "Der Anhang konnte nicht gespeichert werden: " + ex.Message;
+        }
+    }
+
+    private async void OnSaveAllAttachments(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+                { Title = "Alle Anhänge speichern" });
+            if (folders.Count == 0 || folders[0].TryGetLocalPath() is not { } dir) return;
+            Vm.Status = $"{Vm.SaveAllAttachments(dir)} Anhänge gespeichert in {dir}";
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Anhänge speichern", ex);
+            Vm.Status = "Die Anhänge konnten nicht gespeichert werden: " + ex.Message;
+        }
+    }
+
     /// <summary>
     /// Thread-Header anklicken: klappt die Unterhaltung auf/zu.
     /// Direkt auf der Border, damit der Klick NICHT an den Listen-Selektions-Handler
