@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
@@ -116,7 +115,10 @@ public class RichEditor : UserControl
             {
                 '\n' => "<br>",
                 '\r' => "",
-                var c => WebUtility.HtmlEncode(c.ToString())
+                '&' => "&amp;",
+                '<' => "&lt;",
+                '>' => "&gt;",
+                var c => c.ToString()
             });
         }
         Tags(sb, open, close: true);

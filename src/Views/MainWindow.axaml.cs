@@ -189,6 +189,8 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(arrowBox, 1);
         arrowBox.Tapped += OnThreadArrowTapped;
+        // The list selects on pointer press, before Tapped comes; the press stops here as well.
+        arrowBox.PointerPressed += (_, e) => e.Handled = true;
         // Only thread heads show the arrow; on other rows the column stays in the layout but takes
         // no taps.
         arrowBox.Bind(Visual.IsVisibleProperty, new Binding("IsThreadHead"));
