@@ -129,6 +129,7 @@ public class RichEditor : UserControl
     public void ReplaceSignature(string html)
     {
         var (text, formats) = Parse(html);
+        if (text.Length == 0 && _signature.FirstSegment == null) return;
         var doc = _editor.Document;
         int start;
         if (_signature.FirstSegment is { } old)

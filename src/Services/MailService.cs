@@ -37,7 +37,7 @@ public sealed class MailService
                 {
                     Account = account,
                     Uid = m.UniqueId.Id.ToString(),
-                    From = m.Envelope.From.ToString(),
+                    From = Sender(m.Envelope.From),
                     Subject = m.Envelope.Subject ?? "",
                     Date = m.Envelope.Date ?? m.InternalDate ?? DateTimeOffset.MinValue,
                     MessageId = m.Envelope.MessageId,
@@ -64,7 +64,7 @@ public sealed class MailService
                 {
                     Account = account,
                     Uid = uids[i],
-                    From = InternetAddressList.TryParse(h[HeaderId.From] ?? "", out var from) ? from.ToString() : h[HeaderId.From] ?? "",
+                    From = InternetAddressList.TryParse(h[HeaderId.From] ?? "", out var from) ? Sender(from) : h[HeaderId.From] ?? "",
                     Subject = h[HeaderId.Subject] ?? "",
                     Date = DateUtils.TryParse(h[HeaderId.Date] ?? "", out var date) ? date : DateTimeOffset.MinValue,
                     MessageId = MimeUtils.EnumerateReferences(h[HeaderId.MessageId] ?? "").FirstOrDefault(),
@@ -172,6 +172,10 @@ public sealed class MailService
             await client.AuthenticateAsync(account.UserName.Length > 0 ? account.UserName : account.Email,
                 SecretStore.Unprotect(account.Password));
     }
+
+    /// <summary>Die Namen der Absender, bei fehlendem Namen die Adresse.</summary>
+    private static string Sender(InternetAddressList from) =>
+        string.Join(", ", from.Mailboxes.Select(m => string.IsNullOrEmpty(m.Name) ? m.Address : m.Name));
 
     /// <summary>References und In-Reply-To zusammen, ohne Doppelte.</summary>
     private static List<string> ThreadIds(IEnumerable<string>? references, string? inReplyTo) =>

@@ -278,6 +278,8 @@ public partial class ComposeViewModel : ObservableObject
         {
             IsSending = false;
         }
+        // Gesendet: nichts mehr zu sichern, auch nicht, solange noch die Rückfrage offen ist.
+        IsDirty = NeedsAutosave = false;
         DraftStore.Delete(_draft.Id);
         Status = "Gesendet";
         if (Contacts == null) return true;

@@ -41,6 +41,8 @@ public class ComposeTests : IDisposable
         vm.Ask = (_, _, _) => Task.FromResult(asked++);
         vm.AddFile(TempFile("notiz.txt", "Inhalt"));
         Assert.True(await vm.SendAsync("Hallo <b>fett</b>"), vm.Status);
+        vm.AutoSave("später");
+        Assert.DoesNotContain(DraftStore.LoadAll(), d => d.Subject == vm.Subject);
 
         var item = Assert.Single(await _mail.ListInboxAsync(SettingsStore.Current.Accounts[0]), i => i.Subject == vm.Subject);
         Assert.True(item.HasAttachments);

@@ -32,7 +32,7 @@ public class MailServiceTests
         var list = await _mail.ListInboxAsync(account);
         var item = Assert.Single(list, i => i.Subject == subject);
         Assert.True(item.IsUnread);
-        Assert.Contains("absender@example.org", item.From);
+        Assert.Equal("Absender", item.From);
         Assert.Equal(list.OrderByDescending(i => i.Date).Select(i => i.Uid), list.Select(i => i.Uid));
 
         var message = await _mail.LoadAsync(item);
