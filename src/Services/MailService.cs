@@ -7,7 +7,6 @@ using MailKit.Net.Pop3;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
-using MimeKit.Utils;
 
 namespace Burgbote.Services;
 
@@ -37,7 +36,7 @@ public sealed class MailService
                 {
                     Account = account,
                     Uid = m.UniqueId.Id.ToString(),
-                    From = Sender(m.Envelope.From),
+                    From = Sender(m.Envelope!.From),
                     Subject = m.Envelope.Subject ?? "",
                     Date = m.Envelope.Date ?? m.InternalDate ?? DateTimeOffset.MinValue,
                     MessageId = m.Envelope.MessageId,
@@ -59,19 +58,20 @@ public sealed class MailService
             var seen = ReadPop3Seen(account);
             for (var i = 0; i < uids.Count; i++)
             {
-                var h = await pop.GetMessageHeadersAsync(i);
+                // Nur die Kopfzeilen; der Inhalt bleibt auf dem Server.
+                using var stream = await pop.GetStreamAsync(i, headersOnly: true);
+                var m = await MimeMessage.LoadAsync(stream);
                 list.Add(new EmailListItem
                 {
                     Account = account,
                     Uid = uids[i],
-                    From = InternetAddressList.TryParse(h[HeaderId.From] ?? "", out var from) ? Sender(from) : h[HeaderId.From] ?? "",
-                    Subject = h[HeaderId.Subject] ?? "",
-                    Date = DateUtils.TryParse(h[HeaderId.Date] ?? "", out var date) ? date : DateTimeOffset.MinValue,
-                    MessageId = MimeUtils.EnumerateReferences(h[HeaderId.MessageId] ?? "").FirstOrDefault(),
-                    References = ThreadIds(MimeUtils.EnumerateReferences(h[HeaderId.References] ?? ""),
-                                           MimeUtils.EnumerateReferences(h[HeaderId.InReplyTo] ?? "").FirstOrDefault()),
+                    From = Sender(m.From),
+                    Subject = m.Subject ?? "",
+                    Date = m.Date,
+                    MessageId = m.MessageId,
+                    References = ThreadIds(m.References, m.InReplyTo),
                     // POP3 liefert keine Struktur: ein gemischter Inhalt gilt als „mit Anhang“.
-                    HasAttachments = (h[HeaderId.ContentType] ?? "").Contains("multipart/mixed", StringComparison.OrdinalIgnoreCase),
+                    HasAttachments = m.Body?.ContentType.IsMimeType("multipart", "mixed") == true,
                     Flags = seen.Contains(uids[i]) ? MsgFlags.Seen : MsgFlags.None,
                 });
             }

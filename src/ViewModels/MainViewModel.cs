@@ -111,7 +111,7 @@ public partial class MainViewModel : ObservableObject
     public static void SaveAttachment(MimePart part, string path)
     {
         using var stream = File.Create(path);
-        part.Content.DecodeTo(stream);
+        part.Content?.DecodeTo(stream);
     }
 
     /// <summary>Alle Anhänge der gelesenen Nachricht in den Ordner; liefert deren Anzahl.</summary>

@@ -11,7 +11,7 @@ public static class Dialogs
         await ChoiceAsync(owner, title, text, ["Ja", "Nein"]) == 0;
 
     /// <summary>Die Nummer der gewählten Schaltfläche, -1 wenn das Fenster geschlossen wird.</summary>
-    public static Task<int> ChoiceAsync(Window owner, string title, string text, IReadOnlyList<string> buttons)
+    public static async Task<int> ChoiceAsync(Window owner, string title, string text, IReadOnlyList<string> buttons)
     {
         var dialog = new Window
         {
@@ -35,6 +35,6 @@ public static class Dialogs
             Spacing = 16,
             Children = { new SelectableTextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, row }
         };
-        return dialog.ShowDialog<int?>(owner).ContinueWith(t => t.Result ?? -1, TaskScheduler.FromCurrentSynchronizationContext());
+        return await dialog.ShowDialog<int?>(owner) ?? -1;
     }
 }

@@ -48,7 +48,7 @@ public class ComposeTests : IDisposable
         Assert.True(item.HasAttachments);
         var sent = await _mail.LoadAsync(item);
         Assert.Contains("<b>fett</b>", sent.HtmlBody);
-        Assert.Equal("Hallo fett", sent.TextBody.Trim());
+        Assert.Equal("Hallo fett", sent.TextBody?.Trim());
         Assert.Equal(2, sent.To.Count);
         var part = Assert.IsAssignableFrom<MimePart>(Assert.Single(sent.Attachments));
         Assert.Equal("notiz.txt", part.FileName);

@@ -26,17 +26,21 @@ public class MailServiceTests
     [InlineData(IncomingProtocol.Pop3, 1110)]
     public async Task SentMessageIsListedUnreadAndLoadedThenRead(IncomingProtocol protocol, int port)
     {
-        var subject = await SendAsync(_mail);
+        var subject = await SendAsync(_mail, m => m.Body = new Multipart("mixed")
+        {
+            new TextPart("plain") { Text = "Hallo" },
+            new MimePart("application", "pdf") { FileName = "a.pdf", Content = new MimeContent(new MemoryStream([1, 2])) }
+        });
         var account = TestSetup.Account(protocol, port);
 
         var list = await _mail.ListInboxAsync(account);
         var item = Assert.Single(list, i => i.Subject == subject);
-        Assert.True(item.IsUnread);
+        Assert.True(item.IsUnread && item.HasAttachments);
         Assert.Equal("Absender", item.From);
         Assert.Equal(list.OrderByDescending(i => i.Date).Select(i => i.Uid), list.Select(i => i.Uid));
 
         var message = await _mail.LoadAsync(item);
-        Assert.Equal("Hallo", message.TextBody.Trim());
+        Assert.Equal("Hallo", message.TextBody?.Trim());
         Assert.False(Assert.Single(await _mail.ListInboxAsync(account), i => i.Subject == subject).IsUnread);
     }
 
