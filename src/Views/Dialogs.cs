@@ -19,7 +19,8 @@ public static class Dialogs
             SizeToContent = SizeToContent.WidthAndHeight,
             MaxWidth = 640,
             CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Background = AppTheme.Get("SurfaceBrush")
         };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         for (var i = 0; i < buttons.Count; i++)
