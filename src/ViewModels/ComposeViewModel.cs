@@ -54,14 +54,8 @@ public partial class ComposeViewModel : ObservableObject
                          $"Von: {WebUtility.HtmlEncode(original.From.ToString())}<br>" +
                          $"Datum: {date:dd.MM.yyyy HH:mm}<br>Betreff: {WebUtility.HtmlEncode(original.Subject)}</p>" + body;
             // Die Anhänge des Originals werden als Dateien mitgegeben.
-            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "burgbote", _draft.Id);
-            Directory.CreateDirectory(dir);
             foreach (var part in original.Attachments.OfType<MimePart>())
-            {
-                var path = System.IO.Path.Combine(dir, System.IO.Path.GetFileName(part.FileName ?? "Anhang"));
-                MainViewModel.SaveAttachment(part, path);
-                Attachments.Add(new ComposeAttachment { Path = path });
-            }
+                Attachments.Add(new ComposeAttachment { Path = MainViewModel.SaveAttachmentToTemp(part, _draft.Id) });
         }
         else
         {

@@ -114,6 +114,16 @@ public partial class MainViewModel : ObservableObject
         part.Content?.DecodeTo(stream);
     }
 
+    /// <summary>Schreibt den Anhang in den temporären Ordner burgbote/<paramref name="folder"/>; liefert den Pfad.</summary>
+    public static string SaveAttachmentToTemp(MimePart part, string folder)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "burgbote", folder);
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, Path.GetFileName(part.FileName ?? "Anhang"));
+        SaveAttachment(part, path);
+        return path;
+    }
+
     /// <summary>Alle Anhänge der gelesenen Nachricht in den Ordner; liefert deren Anzahl.</summary>
     public int SaveAllAttachments(string folder)
     {

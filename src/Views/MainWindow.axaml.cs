@@ -91,10 +91,7 @@ public partial class MainWindow : Window
         if ((sender as Control)?.DataContext is not MimePart part) return;
         try
         {
-            var dir = Path.Combine(Path.GetTempPath(), "burgbote", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var path = Path.Combine(dir, Path.GetFileName(part.FileName ?? "Anhang"));
-            MainViewModel.SaveAttachment(part, path);
+            var path = MainViewModel.SaveAttachmentToTemp(part, Guid.NewGuid().ToString("N"));
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Exception ex)
