@@ -10,9 +10,14 @@ data=${1:?usage: start-mailservers.sh DATA_DIR}
 mkdir -p "$data"
 data=$(cd "$data" && pwd)
 
-# Stop what an earlier start left running.
-[ -f "$data/run/master.pid" ] && kill "$(cat "$data/run/master.pid")" 2>/dev/null && sleep 1 || true
-[ -f "$data/smtp.pid" ] && kill "$(cat "$data/smtp.pid")" 2>/dev/null || true
+# Stop what an earlier start left running, waiting (at most 10 s each) until Dovecot's master
+# has removed its master.pid and the SMTP server has ended.
+if [ -f "$data/run/master.pid" ] && kill "$(cat "$data/run/master.pid")" 2>/dev/null; then
+  for _ in $(seq 50); do [ -f "$data/run/master.pid" ] || break; sleep 0.2; done
+fi
+if [ -f "$data/smtp.pid" ] && kill "$(cat "$data/smtp.pid")" 2>/dev/null; then
+  for _ in $(seq 50); do kill -0 "$(cat "$data/smtp.pid")" 2>/dev/null || break; sleep 0.2; done
+fi
 
 mkdir -p "$data/run" "$data/home" "$data/Maildir/cur" "$data/Maildir/new" "$data/Maildir/tmp"
 cp "$here/passwd" "$data/passwd"

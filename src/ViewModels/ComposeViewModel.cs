@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Net;
+using System.Text.RegularExpressions;
 using Burgbote.Models;
 using Burgbote.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -21,7 +22,9 @@ public sealed class ComposeAttachment
 /// </summary>
 public partial class ComposeViewModel : ObservableObject
 {
-    private static readonly char[] Separators = [',', ';'];
+    /// <summary>Eine Adresse eines Empfängerfelds: bis zum nächsten ',' oder ';' außerhalb von Anführungszeichen.</summary>
+    [GeneratedRegex("""(?:"(?:[^"\\]|\\.)*"?|[^,;"])+""")]
+    private static partial Regex AddressPart();
 
     private readonly MailService _mail;
     private readonly DraftData _draft = new();
@@ -233,7 +236,7 @@ public partial class ComposeViewModel : ObservableObject
         var message = new MimeMessage();
         message.From.Add(new MailboxAddress(account.Name, account.Email));
         foreach (var (field, list) in new[] { (To, message.To), (Cc, message.Cc), (Bcc, message.Bcc) })
-            foreach (var part in field.Split(Separators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var part in AddressPart().Matches(field).Select(m => m.Value.Trim()).Where(p => p.Length > 0))
             {
                 if (!MailboxAddress.TryParse(part, out var address) || !address.Address.Contains('@'))
                 {

@@ -32,6 +32,7 @@ public class ComposeTests : IDisposable
     [Fact]
     public async Task SendAsync_DeliversHtmlTextAttachmentsAndReplyHeaders_RecordsRecipients()
     {
+        SettingsStore.Current.Accounts[0].Name = "Müller, Hans";
         var vm = new ComposeViewModel(_mail, _contacts)
         {
             To = "test@localhost; Neu <neu" + Guid.NewGuid().ToString("N")[..6] + "@example.org>",
@@ -56,10 +57,12 @@ public class ComposeTests : IDisposable
         Assert.NotNull(_contacts.FindByEmail(sent.To.Mailboxes.Last().Address));
 
         var reply = new ComposeViewModel(_mail, _contacts, ComposeMode.Reply, sent);
+        reply.To += "; zweit@example.org";
         Assert.True(await reply.SendAsync("Antwort"), reply.Status);
         var answer = await _mail.LoadAsync(Assert.Single(await _mail.ListInboxAsync(SettingsStore.Current.Accounts[0]),
             i => i.Subject == "Re: " + vm.Subject));
         Assert.Equal(sent.MessageId, answer.InReplyTo);
+        Assert.Equal(["Müller, Hans", ""], answer.To.Mailboxes.Select(m => m.Name));
         Assert.Contains(sent.MessageId, answer.References);
         Assert.Contains("schrieb", answer.HtmlBody);
     }

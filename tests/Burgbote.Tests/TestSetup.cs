@@ -9,8 +9,8 @@ using Burgbote.Models;
 namespace Burgbote.Tests;
 
 /// <summary>
-/// Points the config folder at a fresh temporary one before anything uses it, and starts the
-/// program's App headless for tests that need windows.
+/// Points the config folder at a fresh temporary one and the session bus nowhere before anything
+/// uses them, and starts the program's App headless for tests that need windows.
 /// </summary>
 public static class TestSetup
 {
@@ -18,9 +18,13 @@ public static class TestSetup
     public const string Host = "127.0.0.1";
 
     [ModuleInitializer]
-    internal static void Init() =>
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-            Directory.CreateTempSubdirectory("burgbote-tests").FullName);
+    internal static void Init()
+    {
+        var config = Directory.CreateTempSubdirectory("burgbote-tests").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        // A session bus that does not answer keeps secret-tool away from the desktop keyring.
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", "unix:path=" + Path.Combine(config, "kein-bus"));
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
