@@ -80,14 +80,15 @@ internal static class LinuxKeyring
         if (stdin != null) p.StandardInput.Write(stdin);
         // Closing stdin even when it is empty keeps secret-tool from waiting for input.
         p.StandardInput.Close();
-        // Reading stdout to the end first avoids a deadlock when the pipe buffer fills.
-        var outText = p.StandardOutput.ReadToEnd();
+        // Reading stdout in the background avoids a deadlock when the pipe buffer fills, and leaves
+        // the timed wait below in force while the tool blocks.
+        var outText = p.StandardOutput.ReadToEndAsync();
         // Waits 10 seconds (10_000 ms); on timeout the process is killed and -1 marks failure.
         if (!p.WaitForExit(10_000))
         {
             try { p.Kill(); } catch { }
             return (-1, "");
         }
-        return (p.ExitCode, outText);
+        return (p.ExitCode, outText.Result);
     }
 }
