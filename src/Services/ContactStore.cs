@@ -112,7 +112,7 @@ public sealed class ContactStore
         {
             contact.Id = (long)cmd.ExecuteScalar()!;
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
         {
             return false;
         }
