@@ -20,7 +20,7 @@ public static class SettingsStore
     /// old reference.
     /// </summary>
     public static AppSettings Current => _current ??= Load();
-    public static event System.Action? Changed;
+    public static event Action? Changed;
 
     private static AppSettings Load()
     {
@@ -84,7 +84,7 @@ public static class SettingsStore
                 var d = entry.TrimStart('@');
                 // The leading dot keeps "b.de" from matching "xb.de" while still matching
                 // subdomains such as "mail.b.de".
-                if (domain == d || domain.EndsWith("." + d, System.StringComparison.Ordinal))
+                if (domain == d || domain.EndsWith("." + d, StringComparison.Ordinal))
                     return true;
             }
         }
@@ -98,8 +98,8 @@ public sealed class VacationSettings
     public string  Subject { get; set; } = "Abwesenheitsnotiz";
     public string  Text    { get; set; } = "";
     public int     Days    { get; set; } = 1;
-    public System.DateTime? From  { get; set; }
-    public System.DateTime? Until { get; set; }
+    public DateTime? From  { get; set; }
+    public DateTime? Until { get; set; }
 }
 
 public sealed class SieveStatus
@@ -107,7 +107,7 @@ public sealed class SieveStatus
     public string?             ActiveScript { get; set; }
     public List<string>        Scripts      { get; set; } = new();
     public VacationSettings    Settings     { get; set; } = new();
-    public HashSet<string>     Extensions   { get; set; } = new(System.StringComparer.OrdinalIgnoreCase);
+    public HashSet<string>     Extensions   { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Date-bounded absence replies need both the date and relational extensions.
