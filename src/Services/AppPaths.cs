@@ -11,7 +11,10 @@ public static class AppPaths
     {
         get
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Burgbote");
+            // Create: without it a missing ~/.config (or XDG_CONFIG_HOME) yields "" and the folder
+            // would land in the working directory.
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create), "Burgbote");
             Directory.CreateDirectory(dir);
             return dir;
         }
