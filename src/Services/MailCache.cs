@@ -17,7 +17,7 @@ public sealed class MailCache
         }.ToString();
         using var conn = OpenConnection();
         using var cmd = conn.CreateCommand();
-        // The UNIQUE address is what lets ContactStore.Save report a duplicate (SQLite error 19).
+        // The UNIQUE address is what lets ContactStore.Save report a duplicate (SQLITE_CONSTRAINT).
         cmd.CommandText =
             "CREATE TABLE IF NOT EXISTS contacts(id INTEGER PRIMARY KEY, name TEXT, company TEXT, position TEXT, " +
             "email TEXT NOT NULL UNIQUE, use_count INTEGER NOT NULL DEFAULT 0, last_used INTEGER, auto INTEGER NOT NULL DEFAULT 0)";
