@@ -135,6 +135,7 @@ public class RichEditor : UserControl
         if (_signature.FirstSegment is { } old)
         {
             start = old.StartOffset;
+            ClearFormats(start, old.Length);
             doc.Replace(start, old.Length, text);
         }
         else
@@ -162,18 +163,23 @@ public class RichEditor : UserControl
         var set = current.Any(f => !f.HasFlag(format));
         for (var i = 0; i < length; i++)
             current[i] = set ? current[i] | format : current[i] & ~format;
+        ClearFormats(start, length);
+        AddFormats(start, current);
+        _editor.TextArea.TextView.Redraw();
+        DocumentChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Entfernt die Auszeichnungen im Bereich; Teile außerhalb bleiben als eigene Abschnitte stehen.</summary>
+    private void ClearFormats(int start, int length)
+    {
         foreach (var seg in _formats.FindOverlappingSegments(start, length).ToList())
         {
-            // Teile außerhalb der Auswahl bleiben als eigene Abschnitte stehen.
             _formats.Remove(seg);
             if (seg.StartOffset < start)
                 _formats.Add(new FormatSegment { StartOffset = seg.StartOffset, Length = start - seg.StartOffset, Format = seg.Format });
             if (seg.EndOffset > start + length)
                 _formats.Add(new FormatSegment { StartOffset = start + length, Length = seg.EndOffset - start - length, Format = seg.Format });
         }
-        AddFormats(start, current);
-        _editor.TextArea.TextView.Redraw();
-        DocumentChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private TextFormat[] FormatsOf(int start, int length)

@@ -155,6 +155,9 @@ public class ComposeTests : IDisposable
         editor.ReplaceSignature("<b>Sig</b> 1");
         editor.ReplaceSignature("Sig 2");
         Assert.Equal("Hallo <b>fett</b> <i>schräg</i><br><u>unter</u> &lt;x&gt;<br><br><br>Sig 2", editor.GetHtml());
+        editor.ReplaceSignature("<b>Sig 3</b>");
+        editor.ReplaceSignature("<i>Sig 4</i>");
+        Assert.Equal("Hallo <b>fett</b> <i>schräg</i><br><u>unter</u> &lt;x&gt;<br><br><br><i>Sig 4</i>", editor.GetHtml());
 
         editor.SetHtml("eins zwei");
         var changed = 0;
